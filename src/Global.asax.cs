@@ -1,0 +1,98 @@
+using System;
+using System.ComponentModel;
+using System.Data.SqlClient;
+using System.Web;
+using System.Web.SessionState;
+using System.Configuration;
+
+
+
+
+namespace cyravan
+{
+	/// <summary>
+	/// Global 的摘要说明。
+	/// </summary>
+	public class Global : System.Web.HttpApplication
+	{
+	
+
+		/// <summary> 
+		/// 必需的设计器变量。
+		/// </summary>
+		private System.ComponentModel.IContainer components = null;
+
+		public Global()
+		{
+			InitializeComponent();
+		}	
+		
+		protected void Application_Start(Object sender, EventArgs e)
+		{
+
+
+		}
+ 
+
+
+
+		/// <summary>
+		/// 设计器支持所需的方法 - 不要使用代码编辑器修改
+		/// 此方法的内容。
+		/// </summary>
+		private void InitializeComponent()
+		{
+			this.components = new System.ComponentModel.Container();
+
+		}
+
+		protected void Session_Start(Object sender, EventArgs e)
+		{
+			//建立数据库连接//
+			SqlConnection conn = new SqlConnection(ConfigurationSettings.AppSettings["SqlConnStr"]);
+			Session["conn"] = conn;
+
+		}
+
+		protected void Application_BeginRequest(Object sender, EventArgs e)
+		{
+
+		}
+
+		protected void Application_EndRequest(Object sender, EventArgs e)
+		{
+
+		}
+
+		protected void Application_AuthenticateRequest(Object sender, EventArgs e)
+		{
+
+
+
+
+		}
+
+		protected void Application_Error(Object sender, EventArgs e)
+		{
+
+		}
+
+		protected void Session_End(Object sender, EventArgs e)
+		{
+
+
+		}
+
+		protected void Application_End(Object sender, EventArgs e)
+		{
+
+
+
+
+
+		}
+
+
+		
+	}
+}
