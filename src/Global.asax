@@ -1,0 +1,1 @@
+<%@ Application Inherits="cyravan.Global" Language="C#" %>
