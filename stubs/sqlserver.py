@@ -206,19 +206,20 @@ class Handler(socketserver.BaseRequestHandler):
 			rows = cursor.fetchall()
 		except sqlite3.Error as ex:
 			return error_token(str(ex)) + done_token(done, DONE_ERROR, 0)
-		columns = [Column(item[0], self.declared_type(item[0], [row[i] for row in rows])) for i, item in enumerate(cursor.description)]
+		types = self.declared_types()
+		columns = [Column(item[0], types.get(item[0].lower(), 'nvarchar')) for item in cursor.description]
 		result = struct.pack('<BH', 0x81, len(columns)) + b''.join(column.metadata() for column in columns)
 		for row in rows:
 			result += b'\xd1' + b''.join(column.value(value) for column, value in zip(columns, row))
 		return result + done_token(done, DONE_COUNT, len(rows))
 
-	def declared_type(self, name, values):
-		"""SQLite 不给出每个值的声明类型: 从表结构中按列名查找, 找不到时按值判断"""
+	def declared_types(self):
+		"""SQLite 不给出每个值的声明类型: 从表结构中按列名读取"""
+		types = {}
 		for (table,) in self.db.execute("select name from sqlite_master where type='table'").fetchall():
 			for column in self.db.execute('pragma table_info("%s")' % table):
-				if column[1].lower() == name.lower():
-					return column[2]
-		return 'bigint' if values and all(isinstance(value, int) for value in values) else 'nvarchar'
+				types[column[1].lower()] = column[2]
+		return types
 
 
 class Server(socketserver.ThreadingTCPServer):
