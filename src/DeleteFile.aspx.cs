@@ -93,6 +93,8 @@ namespace cyravan
 						
 						if(nCommand.ExecuteNonQuery()==1) 
 							isOKDelete = true;
+						else
+							strErrorInfo = "删除数据库记录失败.";
 						//关闭数据库连接
 						conn.Close();
 					}
@@ -107,7 +109,7 @@ namespace cyravan
 				}
 				else
 				{//数据库中没有该FileMd5Id
-					strErrorInfo = strErrorInfo+"数据库中没有该FileMd5Id:"+strFileMd5ID+"\n";
+					strErrorInfo = strErrorInfo+"数据库中没有该FileMd5Id:"+HttpUtility.HtmlEncode(strFileMd5ID)+"\n";
 				}
 				
 				Response.Write(strErrorInfo);

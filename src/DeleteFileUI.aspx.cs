@@ -24,7 +24,7 @@ namespace cyravan
 			strFileMd5ID = Request["FileMd5ID"];
 
 			if(strFileMd5ID!=null)
-				deleteFileURL = deleteFileURL+"DeleteFile.aspx?FileMd5ID="+strFileMd5ID;
+				deleteFileURL = deleteFileURL+"DeleteFile.aspx?FileMd5ID="+HttpUtility.UrlEncode(strFileMd5ID);
 			else
 				deleteFileURL = "";
 		

@@ -53,6 +53,8 @@ namespace cyravan
 			string strUploadInfoFileName="";
 			string strUploadInfoFilePath="";
 			string strFileSizeDesc="";
+			string strHtmlFileName="";//列表中显示的文件名
+			string strScriptFileName="";//删除链接中的文件名
 			
 			string strHtmlSpacePer = "100%";
 			
@@ -84,6 +86,9 @@ namespace cyravan
 					strFileSizeDesc = FormatSize(fileSize,false);
 					//替换文件名中的特殊符号 
 					strFileOriginalName=strFileOriginalName.Replace(" ","+");
+					//文件名按html编码显示; 删除链接是javascript:地址, 按javascript字符串, 地址中的%和html属性编码
+					strHtmlFileName=HttpUtility.HtmlEncode(strFileOriginalName);
+					strScriptFileName=HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(strFileOriginalName)).Replace("%","%25");
 					
 					if(!isFinished)
 					{
@@ -98,31 +103,38 @@ namespace cyravan
 							
 							existFileSize = 0;
 
-							for(int j=0;j!=(fs.Length%4==0?fs.Length/4:fs.Length/4+1);j++)
-								existFileSize += br.ReadInt32();
-							//关闭状态文件
-							br.Close();
-							fs.Close();
+							//状态文件最后不足4个字节的部分没有写完, 不计算
+							try
+							{
+								for(int j=0;j!=fs.Length/4;j++)
+									existFileSize += br.ReadInt32();
+							}
+							finally
+							{
+								//关闭状态文件
+								br.Close();
+								fs.Close();
+							}
 
 							strHtmlSpacePer = 100*existFileSize/fileSize+"%";
 							html=html+"<tr onmouseover='this.className=\"mouseover\"'  onmouseout='this.className=\"mouseout\"'><td>"
-								+strCreateTime+"</td><!--<td>"+strFileMd5ID+"</td>--><td>"+strFileOriginalName+"</td><td>"+strFileSizeDesc+
+								+strCreateTime+"</td><!--<td>"+strFileMd5ID+"</td>--><td>"+strHtmlFileName+"</td><td>"+strFileSizeDesc+
 								"</td><td>"+strHtmlSpacePer+"</td><td><a href=javascript:showDelDialogAndRefresh(\"DeleteFileUI.aspx?FileMd5ID="
-								+strFileMd5ID+"\",\""+strFileOriginalName+"\",450,200);>删除</a></td></tr>";
+								+strFileMd5ID+"\",\""+strScriptFileName+"\",450,200);>删除</a></td></tr>";
 						}
 						else
 							html=html+"<tr onmouseover='this.className=\"mouseover\"'  onmouseout='this.className=\"mouseout\"'><td>"
-								+strCreateTime+"</td><!--<td>"+strFileMd5ID+"</td>--><td>"+strFileOriginalName+"</td><td colspan=2>"
+								+strCreateTime+"</td><!--<td>"+strFileMd5ID+"</td>--><td>"+strHtmlFileName+"</td><td colspan=2>"
 								+strFileSizeDesc+ "[状态信息文件不存在]</td> <td><a href=javascript:showDelDialogAndRefresh(\"DeleteFileUI.aspx?FileMd5ID="
-								+strFileMd5ID+"\",\""+strFileOriginalName+"\",450,200);>删除</a></td></tr>";
+								+strFileMd5ID+"\",\""+strScriptFileName+"\",450,200);>删除</a></td></tr>";
 					}
 					else
 					{
 						strHtmlSpacePer = "100%";
 						html=html+"<tr onmouseover='this.className=\"mouseover\"'  onmouseout='this.className=\"mouseout\"'><td>"
-							+strCreateTime+"</td><!--<td>"+strFileMd5ID+"</td>--><td>"+strFileOriginalName+"</td><td>"+strFileSizeDesc+
+							+strCreateTime+"</td><!--<td>"+strFileMd5ID+"</td>--><td>"+strHtmlFileName+"</td><td>"+strFileSizeDesc+
 							"</td><td>"+strHtmlSpacePer+"</td><td><a href=javascript:showDelDialogAndRefresh(\"DeleteFileUI.aspx?FileMd5ID="
-							+strFileMd5ID+"\",\""+strFileOriginalName+"\",450,200);>删除</a> <a href=uploadfiles\\"+strFileName+
+							+strFileMd5ID+"\",\""+strScriptFileName+"\",450,200);>删除</a> <a href=uploadfiles\\"+Uri.EscapeDataString(strFileName)+
 							" target=_blank>下载</a></td></tr>";
 					}  
 			
@@ -132,7 +144,7 @@ namespace cyravan
 			}
 			catch(Exception fileex)
 			{
-				dirinfo.errorMessage  =  "<b>"+fileex.Message+"</b><br>"+fileex.StackTrace;
+				dirinfo.errorMessage  =  "<b>"+HttpUtility.HtmlEncode(fileex.Message)+"</b><br>"+fileex.StackTrace;
 				Response.Redirect("ErrorMessage.aspx",true);
 			}
 			finally

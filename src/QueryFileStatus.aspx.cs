@@ -185,18 +185,25 @@ namespace cyravan
 									FileStream fs   =  File.OpenRead(strUploadInfFilePath); 
 									BinaryReader  br =new BinaryReader(fs);
 
-									for(int i=0;i!=(fs.Length%4==0?fs.Length/4:fs.Length/4+1);i++)
-										if(br.ReadInt32()!=0)
-											if(isFirstExist)
-											{
-												rstResultHtml+=Convert.ToString(i);
-												isFirstExist = false;
-											}
-											else
-												rstResultHtml+=","+Convert.ToString(i);
-									//关闭状态文件
-									br.Close();
-									fs.Close();
+									//状态文件最后不足4个字节的部分没有写完, 不计算
+									try
+									{
+										for(int i=0;i!=fs.Length/4;i++)
+											if(br.ReadInt32()!=0)
+												if(isFirstExist)
+												{
+													rstResultHtml+=Convert.ToString(i);
+													isFirstExist = false;
+												}
+												else
+													rstResultHtml+=","+Convert.ToString(i);
+									}
+									finally
+									{
+										//关闭状态文件
+										br.Close();
+										fs.Close();
+									}
 									oRet = true;
 								}
 								catch(Exception readex)

@@ -113,10 +113,11 @@ namespace cyravan
 				if(File.Exists(strFilePath) && File.Exists(strUploadInfoFilePath))
 				{
 					FileStream currFileStream	=   new FileStream(strFilePath,FileMode.OpenOrCreate,FileAccess.Write,FileShare.Write);
-					FileStream uploadingInfoFS	=   new FileStream(strUploadInfoFilePath,FileMode.OpenOrCreate,FileAccess.Write,FileShare.Write);
+					FileStream uploadingInfoFS	=   null;
 						
 					try
 					{
+						uploadingInfoFS	=   new FileStream(strUploadInfoFilePath,FileMode.OpenOrCreate,FileAccess.Write,FileShare.Write);
 						//写文件
 						currFileStream.Seek(dirinfo.NTKOLF_BLOCKSIZE*currFileBlockIndex,SeekOrigin.Begin);
 						currFileStream.Write(currFileContent,0,blockSize);
@@ -138,7 +139,8 @@ namespace cyravan
 					}
 					finally
 					{//关闭文件
-						uploadingInfoFS.Close();
+						if(uploadingInfoFS!=null)
+							uploadingInfoFS.Close();
 						currFileStream.Close();
 						OnePostFile = null;
 					}

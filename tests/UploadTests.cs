@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
@@ -32,7 +33,7 @@ namespace cyravan.Tests
 
 		private Task<string> Query(string strFileMd5ID, string strFileName, long fileSize)
 		{
-			return client.GetStringAsync("QueryFileStatus.aspx?NTKOLF_FileMd5ID=" + strFileMd5ID + "&NTKOLF_FileOriginalName=" + strFileName + "&NTKOLF_FileSize=" + fileSize);
+			return client.GetStringAsync("QueryFileStatus.aspx?NTKOLF_FileMd5ID=" + strFileMd5ID + "&NTKOLF_FileOriginalName=" + Uri.EscapeDataString(strFileName) + "&NTKOLF_FileSize=" + fileSize);
 		}
 
 		private async Task<string> PostBlock(string strFileMd5ID, string strFileName, byte[] content, int blockSeqNo)
@@ -42,7 +43,7 @@ namespace cyravan.Tests
 			form.Add(new StringContent(strFileMd5ID), "NTKOLF_FileMd5ID");
 			form.Add(new StringContent(strFileName), "NTKOLF_FileOriginalName");
 			form.Add(new StringContent(blockSeqNo.ToString()), "NTKOLF_FileBlockSeqNo");
-			form.Add(new ByteArrayContent(content, offset, Math.Min(BlockSize, content.Length - offset)), "NTKO_LF_BLOCK", strFileName);
+			form.Add(new ByteArrayContent(content, offset, Math.Min(BlockSize, content.Length - offset)), "NTKO_LF_BLOCK", "block");
 			HttpResponseMessage response = await client.PostAsync("Sliceupload.aspx", form);
 			return await response.Content.ReadAsStringAsync();
 		}
@@ -65,6 +66,9 @@ namespace cyravan.Tests
 			await PostBlock(strFileMd5ID, "query.bin", content, 0);
 
 			Assert.Equal("NTKOLF_FileExist=true&NTKOLF_FileFinished=False&NTKOLF_ExistFileParts=0,2", await Query(strFileMd5ID, "query.bin", content.Length));
+			// 状态文件最后没有写完的不足4个字节不算
+			File.AppendAllBytes(Path.Combine(uploadDir, "query" + strFileMd5ID + ".bin.uif"), new byte[2]);
+			Assert.Equal("NTKOLF_FileExist=true&NTKOLF_FileFinished=False&NTKOLF_ExistFileParts=0,2", await Query(strFileMd5ID, "query.bin", content.Length));
 		}
 
 		[Fact]
@@ -72,16 +76,20 @@ namespace cyravan.Tests
 		{
 			string strFileMd5ID = NewMd5ID();
 			byte[] content = NewContent(2 * BlockSize + 1000);
-			await Query(strFileMd5ID, "whole.bin", content.Length);
+			string strFileName = "my \"whole\".bin";
+			await Query(strFileMd5ID, strFileName, content.Length);
 
 			foreach (int blockSeqNo in new[] { 2, 0, 1 })
-				Assert.Equal("处理成功结束.", await PostBlock(strFileMd5ID, "whole.bin", content, blockSeqNo));
-			Assert.Equal("上传成功!", await client.GetStringAsync("FinishedUpLoad.aspx?NTKOLF_FileMd5ID=" + strFileMd5ID + "&NTKOLF_FileOriginalName=whole.bin"));
+				Assert.Equal("处理成功结束.", await PostBlock(strFileMd5ID, strFileName, content, blockSeqNo));
+			Assert.Equal("上传成功!", await client.GetStringAsync("FinishedUpLoad.aspx?NTKOLF_FileMd5ID=" + strFileMd5ID + "&NTKOLF_FileOriginalName=" + Uri.EscapeDataString(strFileName)));
 
+			// 文件名在列表中按 html 显示, 在删除链接中是 javascript 字符串
 			string row = await ListRow(strFileMd5ID);
+			Assert.Contains("<td>my+&quot;whole&quot;.bin</td>", row);
 			Assert.Contains("<td>100%</td>", row);
+			Assert.Contains(",\"my+\\&quot;whole\\&quot;.bin\",450,200);>删除", row);
 			string link = Regex.Match(row, @"href=(\S+) target=_blank>下载").Groups[1].Value;
-			Assert.Equal(@"uploadfiles\whole" + strFileMd5ID + ".bin", link);
+			Assert.Equal(@"uploadfiles\my%20%22whole%22" + strFileMd5ID + ".bin", link);
 			Assert.Equal(content, await client.GetByteArrayAsync(link));
 		}
 
@@ -96,6 +104,9 @@ namespace cyravan.Tests
 			string row = await ListRow(strFileMd5ID);
 			Assert.Contains("<td>half.bin</td><td>512kb</td><td>25%</td>", row);
 			Assert.DoesNotContain("下载", row);
+			// 状态文件最后没有写完的不足4个字节不算
+			File.AppendAllBytes(Path.Combine(uploadDir, "half" + strFileMd5ID + ".bin.uif"), new byte[2]);
+			Assert.Contains("<td>25%</td>", await ListRow(strFileMd5ID));
 		}
 
 		[Fact]
@@ -104,6 +115,7 @@ namespace cyravan.Tests
 			string html = await client.GetStringAsync("DeleteFileUI.aspx?FileMd5ID=abc");
 
 			Assert.Contains("href=\"DeleteFile.aspx?FileMd5ID=abc\"", html);
+			Assert.Contains("href=\"DeleteFile.aspx?FileMd5ID=R%26D\"", await client.GetStringAsync("DeleteFileUI.aspx?FileMd5ID=R%26D"));
 		}
 
 		[Fact]
@@ -120,21 +132,27 @@ namespace cyravan.Tests
 			Assert.Null(await ListRow(strFileMd5ID));
 			Assert.Empty(Directory.GetFiles(uploadDir, "gone" + strFileMd5ID + "*"));
 			Assert.Equal("数据库中没有该FileMd5Id:" + strFileMd5ID + "\n", await client.GetStringAsync("DeleteFile.aspx?FileMd5ID=" + strFileMd5ID));
+			Assert.Equal("数据库中没有该FileMd5Id:R&amp;D\n", await client.GetStringAsync("DeleteFile.aspx?FileMd5ID=R%26D"));
 		}
 
 		[Fact]
 		public async Task FileList_WhenItFails_ShowsErrorMessage()
 		{
 			string strFileMd5ID = NewMd5ID();
-			await Query(strFileMd5ID, "cut.bin", 1000);
-			// 状态文件不足4个字节, 列表读取时出错
-			File.WriteAllBytes(Path.Combine(uploadDir, "cut" + strFileMd5ID + ".bin.uif"), new byte[2]);
+			await Query(strFileMd5ID, "R&D.bin", 1000);
+			// 状态文件换成不能打开的 socket 文件, 列表读取时出错
+			string strUploadInfoFilePath = Path.Combine(uploadDir, "R&D" + strFileMd5ID + ".bin.uif");
+			File.Delete(strUploadInfoFilePath);
+			using Socket socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+			socket.Bind(new UnixDomainSocketEndPoint(strUploadInfoFilePath));
 			try
 			{
 				HttpResponseMessage response = await client.GetAsync("FormCSharp.aspx");
 
 				Assert.Equal("/ErrorMessage.aspx", response.RequestMessage.RequestUri.AbsolutePath);
-				Assert.Contains("cyravan.WebForm1.getFilesInfo", await response.Content.ReadAsStringAsync());
+				string html = await response.Content.ReadAsStringAsync();
+				Assert.Contains("R&amp;D" + strFileMd5ID + ".bin.uif", html);
+				Assert.Contains("cyravan.WebForm1.getFilesInfo", html);
 			}
 			finally
 			{
