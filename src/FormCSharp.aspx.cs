@@ -68,7 +68,6 @@ namespace cyravan
 			SqlDataAdapter MyCommand1 = new SqlDataAdapter(strSqlComm, conn); 
 			long existFileSize = 0;
 			long fileSize = 0;
-			byte[] fileSizeByte4 =new byte[4];
 			try
 			{
 				MyCommand1.Fill(dt);

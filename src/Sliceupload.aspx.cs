@@ -43,7 +43,6 @@ namespace cyravan
 			// 特殊情况最后一块小于blockSize 没关系 我们将精确取出该块的长度.
 			
 			int blockSize	= 0;//发送来的文件块中相应的长度.
-			int currFileBlockLen	= 0;
 
 			int currFileBlockIndex = 0;
 
