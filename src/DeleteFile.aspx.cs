@@ -102,10 +102,7 @@ namespace cyravan
 
 				
 					if(isOKDelete)
-					{
-						if(isOKDelete)
-							strErrorInfo = "执行操作成功.";
-					}
+						strErrorInfo = "执行操作成功.";
 				}
 				else
 				{//数据库中没有该FileMd5Id
