@@ -3,7 +3,7 @@ using System.Configuration;
 namespace cyravan
 {
 	/// <summary>
-	/// Summary description for DBInfo.
+	/// Summary description for dirinfo.
 	/// </summary>
 	public class dirinfo
 	{
